@@ -1,0 +1,18 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using Avalonia;
+
+namespace Pellefen.Views;
+
+public class NoDevicesWindow : Window
+{
+    public NoDevicesWindow()
+    {
+        InitializeComponent();
+    }
+    
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+}

@@ -1,0 +1,13 @@
+using Avalonia;
+using Avalonia.Controls;
+
+namespace Pellefen.Views
+{
+    public partial class UpdateWindow : Window  
+    {
+        public UpdateWindow()
+        {
+            InitializeComponent(true);
+        }
+    }
+}

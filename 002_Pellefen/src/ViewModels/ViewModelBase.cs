@@ -1,0 +1,7 @@
+using ReactiveUI;
+
+namespace Pellefen.ViewModels;
+
+public class ViewModelBase : ReactiveObject
+{
+}

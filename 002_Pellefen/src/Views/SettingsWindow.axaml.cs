@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Pellefen;
+
+public partial class SettingsWindow : Window
+{
+    public SettingsWindow()
+    {
+        InitializeComponent();
+    }
+}
