@@ -1,6 +1,5 @@
 using PrivoNex.USB.Ports;
 using PrivoNex.Update;
-using PrivoNex.Update.DataProviders;
 using Serilog;
 
 namespace Pellefen;

@@ -107,6 +107,7 @@ namespace Pellefen
                 }
             }
 
+            _Domes.AddRange(Core.Direct.DirectDome.GetDevices());
             if (_Domes.Count == 0 & demo)
                 _Domes.Add(new Core.DemoDome());
         }

@@ -1,5 +1,4 @@
 using Avalonia.Threading;
-using PrivoNex.Domes;
 using ReactiveUI;
 using System;
 using System.Threading;

@@ -112,54 +112,54 @@ public partial class DisplayWindow : Window
                 result = ButtonId.Right;
                 break;
             case Key.Enter:
-                result = ButtonId.Enter;
+                result = ButtonId.Ok;
                 break;
             case Key.M:
                 result = ButtonId.Menu;
                 break;
             case Key.Back:
             case Key.Delete:
-                result = ButtonId.Back;
+                result = ButtonId.Delete;
                 break;
             case Key.S:
-                result = ButtonId.Shift;
+                result = ButtonId.Stop;
                 break;
             case Key.OemPlus:
             case Key.OemMinus:
                 result = ButtonId.PlusMinus;
                 break;
             case Key.OemPeriod:
-                result = ButtonId.Decimal;
+                result = ButtonId.Dot;
                 break;
             case Key.D0:
-                result = ButtonId.Zero;
+                result = ButtonId.Num_0;
                 break;
             case Key.D1:
-                result = ButtonId.One;
+                result = ButtonId.Num_1;
                 break;
             case Key.D2:
-                result = ButtonId.Two;
+                result = ButtonId.Num_2;
                 break;
             case Key.D3:
-                result = ButtonId.Three;
+                result = ButtonId.Num_3;
                 break;
             case Key.D4:
-                result = ButtonId.Four;
+                result = ButtonId.Num_4;
                 break;
             case Key.D5:
-                result = ButtonId.Five;
+                result = ButtonId.Num_5;
                 break;
             case Key.D6:
-                result = ButtonId.Six;
+                result = ButtonId.Num_6;
                 break;
             case Key.D7:
-                result = ButtonId.Seven;
+                result = ButtonId.Num_7;
                 break;
             case Key.D8:
-                result = ButtonId.Eight;
+                result = ButtonId.Num_8;
                 break;
             case Key.D9:
-                result = ButtonId.Nine;
+                result = ButtonId.Num_9;
                 break;
         }
         return result;

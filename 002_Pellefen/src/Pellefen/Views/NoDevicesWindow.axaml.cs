@@ -4,7 +4,7 @@ using Avalonia;
 
 namespace Pellefen.Views;
 
-public class NoDevicesWindow : Window
+public partial class NoDevicesWindow : Window
 {
     public NoDevicesWindow()
     {
