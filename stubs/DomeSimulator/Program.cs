@@ -117,7 +117,7 @@ internal static class Program
             {
                 case "V": return Dro(arg == "1");
                 case "SERIAL": return "SIM-" + Path.GetFileName(_Port);
-                case "UID": return "5EED" + Path.GetFileName(_Port).GetHashCode().ToString("X8");
+                case "UID": return "5EED000" + _Port[^1];
                 case "HWREV": return _Kind == "mk2" ? "MkII" : "MkI";
                 case "GO" when arg == "H": Move(9, double.Parse(_Settings["HOME"], CultureInfo.InvariantCulture)); return "A";
                 case "GO" when arg == "P": Move(1, double.Parse(_Settings["PARK"], CultureInfo.InvariantCulture)); return "A";

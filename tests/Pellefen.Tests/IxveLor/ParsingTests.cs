@@ -88,6 +88,7 @@ public class ParsingTests
         Assert.Equal(0x3592, port.VendorId);
         Assert.Equal(0x83E9, port.ProductId);
         Assert.Equal("/dev/ttyACM0", port.PortName);
+        Assert.Equal("Pellefen Rotation Unit", port.Description);
 
         // A port that is not on USB (no ids) gives no port info.
         Assert.Null(new LinuxUsbInfo("N: ttyS0\nE: DEVNAME=/dev/ttyS0\nE: SUBSYSTEM=tty\n").GetUsbSerialPortInfo());

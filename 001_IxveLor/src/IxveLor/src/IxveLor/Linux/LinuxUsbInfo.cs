@@ -61,7 +61,7 @@ public class LinuxUsbInfo
             ushort vid = Convert.ToUInt16(_Values["ID_VENDOR_ID"],16);
             ushort pid = Convert.ToUInt16(_Values["ID_MODEL_ID"],16);
             string name = _Values["DEVNAME"];
-            string description = _Values["ID_USB_MODEL"];
+            string description = _Values["ID_USB_MODEL"].Replace('_', ' '); // udev writes the product string's spaces as '_'
 
             portinfo = new UsbSerialPortInfo(vid,pid, name, description);
         }

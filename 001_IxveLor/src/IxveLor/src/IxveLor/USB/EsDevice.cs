@@ -83,7 +83,7 @@ public class EsDevice : IUSBDevice
                 writeInfo.SetResponse(new ReadInfo(packet[1..length], packet[0]));
             }
         }
-
+        CheckUnplugged(error);
     }
 
     /// <summary>
