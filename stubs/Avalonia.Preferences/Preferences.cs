@@ -14,7 +14,7 @@ public class Preferences
     public Preferences(string? name)
     {
         name ??= Assembly.GetEntryAssembly()?.GetName().Name ?? "Avalonia.Preferences";
-        _FilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), name, "preferences.json");
+        _FilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), name, "preferences.json");
         _Values = File.Exists(_FilePath)
             ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(_FilePath))!
             : new Dictionary<string, JsonElement>();

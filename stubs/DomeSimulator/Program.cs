@@ -20,7 +20,7 @@ internal static class Program
     private static bool _Loader, _Reattach;
     private static Timer _Timer;
 
-    // The dome: angle, target, DomeState, Direction, ShutterState (1 Closed), open fraction, sidereal rate
+    // The dome: angle, target, DomeState, Direction, ShutterState (1 Closed), how far the shutter is open, sidereal rate
     private static double _Angle = 90, _Target = 90, _Fraction, _Rate, _Calibrated;
     private static int _DomeState, _Direction, _Shutter = 1;
 
@@ -210,10 +210,11 @@ internal static class Program
         }
     }
 
+    // The DRO line DroData parses; the shutter's battery at 87 %, 12.8 V, 0.15 A, 18.5 °C
     private static string Dro(bool full)
     {
         string F(double v) => v.ToString("0.0##", CultureInfo.InvariantCulture);
-        string dro = $"{F(_Angle)} {_DomeState} {F(_DomeState == 2 ? _Rate : 0)} {F(_Target)} {_Direction} {_Shutter} {(int)(_Fraction * 1000)} 12800 150 {(int)(_Angle * 100)} 18500 87";
+        string dro = $"{F(_Angle)} {_DomeState} {F(_DomeState == 2 ? _Rate : 0)} {F(_Target)} {_Direction} {_Shutter} 870 12800 150 {(int)(_Angle * 100)} 18500 87";
         return full ? dro + " 0 0" : dro;
     }
 
