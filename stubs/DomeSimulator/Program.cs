@@ -37,7 +37,7 @@ internal static class Program
                 case "--update-version": _UpdateVersion = args[i + 1]; break;
             }
         }
-        Array.ForEach(_Names, n => _Settings[n] = _Defaults[Array.IndexOf(_Names, n)]);
+        Restore();
         Attach();
         _Timer = new Timer(_ => Tick(), null, 100, 100);
         var line = new StringBuilder();
@@ -134,7 +134,7 @@ internal static class Program
                 case "CLOSE": _Shutter = 3; return "A";
                 case "CLEARRM": return "A";
                 case "CALIBRATE": _Calibrated = 0; _DomeState = 8; return "A";
-                case "RESTORE": Array.ForEach(_Names, n => _Settings[n] = _Defaults[Array.IndexOf(_Names, n)]); return "A";
+                case "RESTORE": Restore(); return "A";
             }
         }
         return "E,1";
@@ -154,6 +154,7 @@ internal static class Program
         }
         if (r.Length < 5 || r.Length != r[0] + 5) return "E,3";
         if (r.Sum(x => x) % 256 != 0) return "E,4";
+        Thread.Sleep(100); // writing the flash
         if (r[3] == 1)
         {
             _Loader = false;
@@ -206,6 +207,7 @@ internal static class Program
                 x ^= data[i];
             }
             written |= x == data[n + 1];
+            Thread.Sleep(100); // writing the flash
             Write(x == data[n + 1] ? Ack : Nack);
         }
     }
@@ -246,6 +248,8 @@ internal static class Program
         }
     }
 
+    private static void Restore() => Array.ForEach(_Names, n => _Settings[n] = _Defaults[Array.IndexOf(_Names, n)]);
+
     private static bool Number(string text, out double value) =>
         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
 
@@ -272,7 +276,7 @@ internal static class Program
         };
         string name = Path.GetFileName(_Port);
         File.WriteAllText(Path.Combine(_State, name), $"P: /devices/simulated/{name}\nN: {name}\nE: DEVNAME={_Port}\n" +
-            $"E: ID_VENDOR_ID={vid}\nE: ID_MODEL_ID={pid}\nE: ID_USB_MODEL={model}\nE: SUBSYSTEM=tty\n");
+            $"E: ID_VENDOR_ID={vid}\nE: ID_MODEL_ID={pid}\nE: ID_USB_MODEL={model.Replace(' ', '_')}\nE: SUBSYSTEM=tty\n");
         Log($"{model} ({vid}:{pid}) version {_Version} on {slave}");
     }
 
