@@ -225,6 +225,7 @@ namespace Pellefen
             Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
             {
                 Thread.Sleep(2000);
+                GlobalDevices.FindDomes();
                 if (GlobalDevices.NoDevices)
                     OpenNoDevicesWindow();
                 else
