@@ -37,23 +37,36 @@ public interface IUsbDevice : IDisposable
     UsbEndpointWriter OpenEndpointWriter(WriteEndpointID writeEndpointID);
 }
 
-/// <summary>A bulk IN endpoint.</summary>
-public class UsbEndpointReader
+/// <summary>A bulk endpoint of an open device.</summary>
+public abstract class UsbEndpointBase
 {
     private readonly IntPtr _Handle;
     private readonly byte _Endpoint;
 
-    internal UsbEndpointReader(IntPtr handle, byte endpoint)
+    internal UsbEndpointBase(IntPtr handle, byte endpoint)
     {
         _Handle = handle;
         _Endpoint = endpoint;
     }
 
+    protected UsbEndpointBase() { }
+
+    protected Error Transfer(byte[] buffer, int timeout, out int transferLength)
+    {
+        return (Error)NativeMethods.libusb_bulk_transfer(_Handle, _Endpoint, buffer, buffer.Length, out transferLength, (uint)timeout);
+    }
+}
+
+/// <summary>A bulk IN endpoint.</summary>
+public class UsbEndpointReader : UsbEndpointBase
+{
+    internal UsbEndpointReader(IntPtr handle, byte endpoint) : base(handle, endpoint) { }
+
     protected UsbEndpointReader() { }
 
     public virtual Error Read(byte[] buffer, int timeout, out int transferLength)
     {
-        return (Error)NativeMethods.libusb_bulk_transfer(_Handle, _Endpoint, buffer, buffer.Length, out transferLength, (uint)timeout);
+        return Transfer(buffer, timeout, out transferLength);
     }
 
     /// <summary>Reads and drops whatever the device still has queued.</summary>
@@ -65,21 +78,14 @@ public class UsbEndpointReader
 }
 
 /// <summary>A bulk OUT endpoint.</summary>
-public class UsbEndpointWriter
+public class UsbEndpointWriter : UsbEndpointBase
 {
-    private readonly IntPtr _Handle;
-    private readonly byte _Endpoint;
-
-    internal UsbEndpointWriter(IntPtr handle, byte endpoint)
-    {
-        _Handle = handle;
-        _Endpoint = endpoint;
-    }
+    internal UsbEndpointWriter(IntPtr handle, byte endpoint) : base(handle, endpoint) { }
 
     protected UsbEndpointWriter() { }
 
     public virtual Error Write(byte[] buffer, int timeout, out int transferLength)
     {
-        return (Error)NativeMethods.libusb_bulk_transfer(_Handle, _Endpoint, buffer, buffer.Length, out transferLength, (uint)timeout);
+        return Transfer(buffer, timeout, out transferLength);
     }
 }
