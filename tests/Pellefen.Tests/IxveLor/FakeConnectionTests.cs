@@ -6,16 +6,18 @@ namespace Pellefen.Tests.IxveLor;
 /// <summary>
 /// The device at the other end of an IBasicConnection: it records each line sent and answers it through
 /// <see cref="Answer"/> (which throws TimeoutException to play a silent device). Thread-safe: Dome polls from a timer.
+/// The update tests' bootloaders derive from it and override the byte transfers.
 /// </summary>
-public sealed class FakeConnection : IBasicConnection
+public class FakeConnection : IBasicConnection
 {
     private readonly object _Lock = new();
     private readonly List<string> _Lines = new();
     private int _Clears;
 
-    public FakeConnection(Func<string, string> answer)
+    public FakeConnection(Func<string, string> answer, string name = "fake")
     {
         Answer = answer;
+        ConnectionName = name;
     }
 
     public Func<string, string> Answer { get; set; }
@@ -23,6 +25,8 @@ public sealed class FakeConnection : IBasicConnection
     public string[] Lines { get { lock (_Lock) { return _Lines.ToArray(); } } }
 
     public int Clears { get { lock (_Lock) { return _Clears; } } }
+
+    public bool Disposed { get; private set; }
 
     public event EventHandler<ConnectionDataEventArgs>? ConnectionData;
 
@@ -42,9 +46,9 @@ public sealed class FakeConnection : IBasicConnection
 
     public void ClearBuffers() { lock (_Lock) { _Clears++; } }
     public void SetTimeouts(int readTimeout, int writeTimeout) { }
-    public void Dispose() { }
+    public void Dispose() => Disposed = true;
 
-    public string ConnectionName => "fake";
+    public string ConnectionName { get; }
     public uint BytesToRead => 0;
     public int ReadTimeout { get; set; }
     public int WriteTimeout { get; set; }
@@ -58,10 +62,10 @@ public sealed class FakeConnection : IBasicConnection
     public void WriteLine(string line) => throw new NotSupportedException();
     public void SendLine(string line) => throw new NotSupportedException();
     public string ReadLine() => throw new NotSupportedException();
-    public void WriteBytes(byte[] data, int offset, int count) => throw new NotSupportedException();
-    public void WriteBytes(byte[] data) => throw new NotSupportedException();
-    public void ReadBytes(byte[] data, int offset, int count) => throw new NotSupportedException();
-    public void ReadBytes(byte[] data) => throw new NotSupportedException();
+    public virtual void WriteBytes(byte[] data, int offset, int count) => throw new NotSupportedException();
+    public void WriteBytes(byte[] data) => WriteBytes(data, 0, data.Length);
+    public virtual void ReadBytes(byte[] data, int offset, int count) => throw new NotSupportedException();
+    public void ReadBytes(byte[] data) => ReadBytes(data, 0, data.Length);
     public int ReadByte() => throw new NotSupportedException();
     public void ChangeBaudRate(int baudRate) => throw new NotSupportedException();
 }

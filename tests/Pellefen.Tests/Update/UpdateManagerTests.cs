@@ -1,63 +1,31 @@
+using Pellefen.Tests.IxveLor;
 using PrivoNex.Update;
-using PrivoNex.USB.Ports;
-using System.IO.Ports;
 using Xunit;
 
 namespace Pellefen.Tests.Update;
 
-/// <summary>Test double of IBasicConnection; the loaders below answer as the devices' bootloaders do.</summary>
-public abstract class FakeConnection(string name, List<string> used) : IBasicConnection
-{
-    public bool Disposed { get; private set; }
-    public string ConnectionName => name;
-    public uint BytesToRead => 0;
-    public int ReadTimeout { get; set; }
-    public int WriteTimeout { get; set; }
-    public StopBits StopBits { get; set; }
-    public Parity Parity { get; set; }
-    public string NewLine { get; set; }
-    public bool IsOpen => true;
-    public UsbSerialPortInfo? PortInfo { get; set; }
-    public event EventHandler<ConnectionDataEventArgs>? ConnectionData { add { } remove { } }
-    public bool TryOpen() => true;
-    public void Close() { }
-    public void WriteLine(string line) => throw new NotSupportedException();
-    public void SendLine(string line) => throw new NotSupportedException();
-    public string ReadLine() => throw new NotSupportedException();
-    public virtual string SendLineGetLine(string line) => throw new NotSupportedException();
-    public virtual void WriteBytes(byte[] data, int offset, int count) => throw new NotSupportedException();
-    public void WriteBytes(byte[] data) => WriteBytes(data, 0, data.Length);
-    public virtual void ReadBytes(byte[] data, int offset, int count) => throw new NotSupportedException();
-    public void ReadBytes(byte[] data) => ReadBytes(data, 0, data.Length);
-    public int ReadByte() => throw new NotSupportedException();
-    public void ChangeBaudRate(int baudRate) { }
-    public void SetTimeouts(int readTimeout, int writeTimeout) { }
-    public void ClearBuffers() { }
-    public void Dispose() => Disposed = true;
-    protected void Use() { if (!used.Contains(name)) used.Add(name); }
-}
-
 /// <summary>The line loader of the serial devices: "A" to each line, or the given answer to line number FailAt.</summary>
-public class LineLoader(string name, List<string> used) : FakeConnection(name, used)
+public class LineLoader : FakeConnection
 {
-    public List<string> Lines { get; } = new List<string>();
+    public LineLoader(string name, List<string> used) : base(null!, name)
+    {
+        Answer = line =>
+        {
+            if (!used.Contains(name)) used.Add(name);
+            if (Lines.Length - 1 != FailAt)
+                return "A";
+            if (FailAnswer == "timeout")
+                throw new TimeoutException();
+            return FailAnswer;
+        };
+    }
+
     public int FailAt { get; set; } = -1;
     public string FailAnswer { get; set; }
-
-    public override string SendLineGetLine(string line)
-    {
-        Use();
-        Lines.Add(line);
-        if (Lines.Count - 1 != FailAt)
-            return "A";
-        if (FailAnswer == "timeout")
-            throw new TimeoutException();
-        return FailAnswer;
-    }
 }
 
 /// <summary>The BlueNRG bootloader: connect, erase, then write command, address + XOR, length-1 + data + XOR.</summary>
-public class BlueNrgLoader(string name, List<string> used) : FakeConnection(name, used)
+public class BlueNrgLoader(string name, List<string> used) : FakeConnection(_ => throw new NotSupportedException(), name)
 {
     private string _Step = "command";
     private uint _Address;
@@ -67,7 +35,7 @@ public class BlueNrgLoader(string name, List<string> used) : FakeConnection(name
 
     public override void WriteBytes(byte[] data, int offset, int count)
     {
-        Use();
+        if (!used.Contains(name)) used.Add(name);
         byte[] b = data.Skip(offset).Take(count).ToArray();
         Received.Add(b);
         byte xor = b.SkipLast(1).Aggregate((byte)0, (x, y) => (byte)(x ^ y));
@@ -154,7 +122,7 @@ public class UpdateManagerTests
 
         Assert.Contains("ttyACM7", error.Message);
         Assert.Contains(expected, error.Message);
-        Assert.Equal(failAt + 1, device.Lines.Count);
+        Assert.Equal(failAt + 1, device.Lines.Length);
         Assert.False(completed);
     }
 }
