@@ -377,8 +377,7 @@ public class DemoDome : IDome, IDisposable
 
                     if (gone)
                     {
-                        var currentAngleRounded = Math.Round(_Angle, 1);
-                        if (angle >= _TargetAngle && currentAngleRounded <= _TargetAngle)
+                        if (angle >= _TargetAngle && _Angle <= _TargetAngle)
                         {
                             angle = _TargetAngle;
                             ChangeInternalState(DomeState.Idle);
@@ -395,7 +394,7 @@ public class DemoDome : IDome, IDisposable
 
                     if (_TargetAngle - _MaxSpeedPerTick < 0)
                     {
-                        if (angle == _TargetAngle || angle >= WrapAngle(_TargetAngle - _MaxSpeedPerTick))
+                        if (angle <= _TargetAngle || angle >= WrapAngle(_TargetAngle - _MaxSpeedPerTick))
                         {
                             angle = _TargetAngle;
                             ChangeInternalState(DomeState.Idle);

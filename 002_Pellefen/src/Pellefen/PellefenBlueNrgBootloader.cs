@@ -88,9 +88,14 @@ public class PellefenBlueNrgBootloader(IBasicConnection connection) : IProgressE
 
         bool eraseSuccess = false;
         byte[] eraseBytes = new byte[] { 0x43, 0xBC };
-        byte[] eraseCodeBytes = new byte[] { 0xFF, 0x00 };
+        // Number of pages - 1, the page numbers 0 to count - 1, then the XOR of all of them
+        byte[] eraseCodeBytes = new byte[count + 2];
         eraseCodeBytes[0] = (byte)(count - 1);
-        eraseCodeBytes[1] = (byte)(count ^ (count + 1));
+        for (int page = 0; page < count; page++)
+        {
+            eraseCodeBytes[page + 1] = (byte)page;
+        }
+        eraseCodeBytes[count + 1] = CalculateDataChecksum(eraseCodeBytes[1..(count + 1)]);
         byte[] response = WriteReadBytes(eraseBytes, 1);
         if (response[0] == BTLE_ACK)
         {

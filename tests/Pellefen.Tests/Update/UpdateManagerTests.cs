@@ -105,6 +105,16 @@ public class UpdateManagerTests
         Assert.True(mk1.Disposed && loader.Disposed && shutter.Disposed);
     }
 
+    [Fact]
+    public void ErasePagesSendsThePageNumbersAndTheirChecksum()
+    {
+        BlueNrgLoader shutter = new BlueNrgLoader("shutter", new List<string>());
+
+        Assert.True(new PellefenBlueNrgBootloader(shutter).ErasePages(3));
+
+        Assert.Equal(new byte[][] { [0x43, 0xBC], [0x02, 0x00, 0x01, 0x02, 0x01] }, shutter.Received);
+    }
+
     [Theory]
     [InlineData(2, "E,12", "12")]
     [InlineData(2, "?", "?")]

@@ -89,6 +89,20 @@ public class DirectDomeTests
         Assert.True(dome.Connection.Reconnecting);
     }
 
+    [Fact]
+    public void DisposedDomeNoLongerReportsItsDevice()
+    {
+        var dome = NewDome();
+        var reported = false;
+        dome.ConnectionStateChanged += (s, e) => reported = true;
+
+        dome.Dispose();
+        _Firmware.Unplugged = true;
+        dome.Connection.BulkRead(new byte[64], 100);
+
+        Assert.False(reported);
+    }
+
     [AvaloniaFact]
     public void ScreenshotBecomesTheDisplayImage()
     {

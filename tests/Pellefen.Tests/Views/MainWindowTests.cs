@@ -37,16 +37,17 @@ public class MainWindowTests : IDisposable
         GlobalDevices.Domes.Clear();
     }
 
-    [AvaloniaFact]
-    public void ShowsTheDomeAngle_AndGoToMovesIt()
+    [AvaloniaTheory]
+    [InlineData(183)]
+    [InlineData(183.07)] // the angle before it rounds to 183.1, past the target
+    public void ShowsTheDomeAngle_AndGoToMovesIt(double target)
     {
         WaitFor(() => AngleText == Degrees(180));
 
-        GotoBox.Text = "183";
+        GotoBox.Text = target.ToString();
         Click(_Window, ButtonOf(_Window, "Dome_Goto"));
 
-        WaitFor(() => AngleText == Degrees(183));
-        Assert.Equal(183, _Dome.DroData.Angle);
+        WaitFor(() => AngleText == Degrees(target) && _Dome.DroData.Angle == target);
     }
 
     [AvaloniaFact]
@@ -109,6 +110,20 @@ public class MainWindowTests : IDisposable
 
         Assert.Equal(45, _Dome.ParkAngle);
         WaitFor(() => Find<TextBlock>(_Window, t => t.Text == Degrees(45)) != null);
+    }
+
+    [AvaloniaFact]
+    public void BindConnectionChoice_StaysShownAndIsApplied()
+    {
+        Window settings = OpenSettings();
+        RadioButton enabled = Find<RadioButton>(settings, r => r.GroupName == "ShutterBind" && Equals(r.Content, DynamicResource.GetString("Enabled")));
+
+        Click(settings, enabled);
+        Assert.True(enabled.IsChecked);
+        Assert.True(((DomeSettingsViewModel)enabled.DataContext!).BluetoothBond);
+        Click(settings, ButtonOf(settings, "Settings_Apply"));
+
+        Assert.True(_Dome.BluetoothBond);
     }
 
     [AvaloniaFact]

@@ -126,7 +126,7 @@ namespace Pellefen.ViewModels
 
         public bool BluetoothBond
         {
-            get => _Dome.BluetoothBond;
+            get => _BluetoothBond;
             set => this.RaiseAndSetIfChanged(ref _BluetoothBond, value);
         }
 

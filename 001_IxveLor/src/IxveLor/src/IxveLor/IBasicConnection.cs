@@ -91,7 +91,7 @@ public interface IBasicConnection : IDisposable
     /// </summary>
     /// <param name="data">The byte array to write the input to.</param>
     /// <param name="offset">The zero-based byte offset in the array at which to begin writing.</param>
-    /// <param name="count"> The maximum number of bytes to read from the byte array.</param>
+    /// <param name="count"> The number of bytes to read into the byte array.</param>
     void ReadBytes(byte[] data, int offset, int count);
     /// <summary>
     /// Reads from the SerialPort input buffer and writes those bytes to a byte array.

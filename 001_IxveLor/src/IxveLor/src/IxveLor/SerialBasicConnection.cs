@@ -315,7 +315,7 @@ public class SerialBasicConnection : IBasicConnection
     /// </summary>
     /// <param name="data">The byte array to write the input to.</param>
     /// <param name="offset">The zero-based byte offset in the array at which to begin writing.</param>
-    /// <param name="count">The maximum number of bytes to read from the byte array.</param>
+    /// <param name="count">The number of bytes to read into the byte array.</param>
     public void ReadBytes(byte[] data, int offset, int count)
     {
         if (data is null || data.Length == 0)
@@ -332,9 +332,10 @@ public class SerialBasicConnection : IBasicConnection
         }
         lock (_Lock)
         {
-            if (_Port.Read(data, offset, count) != count)
+            // Read returns what has arrived so far, and throws TimeoutException when nothing more comes
+            for (int read = 0; read < count;)
             {
-                throw (new TimeoutException());
+                read += _Port.Read(data, offset + read, count - read);
             }
         }
     }
@@ -355,7 +356,10 @@ public class SerialBasicConnection : IBasicConnection
         }
         lock (_Lock)
         {
-            _ = _Port.Read(data, 0, data.Length);
+            for (int read = 0; read < data.Length;)
+            {
+                read += _Port.Read(data, read, data.Length - read);
+            }
         }
     }
 

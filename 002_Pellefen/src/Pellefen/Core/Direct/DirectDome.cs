@@ -531,6 +531,14 @@ public class DirectDome : IDome, IDisposable
     {
         if (!_DisposedValue)
         {
+            if (disposing)
+            {
+                _CancellationTokenSource.Cancel();
+                _Device.DeviceUnplugged -= Device_DeviceUnplugged;
+                _Device.DeviceReconnected -= Device_DeviceReconnected;
+                _Semaphore.Dispose();
+            }
+
             _DisposedValue = true;
         }
     }
