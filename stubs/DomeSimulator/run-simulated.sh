@@ -61,5 +61,5 @@ export PATH="$here:$PATH" DOME_SIM_STATE="$tmp/state"
 if [ -n "$PELLEFEN_DLL" ]; then
     dotnet "$PELLEFEN_DLL" "$@"
 else
-    dotnet run --project "$here/../../002_Pellefen/src/Pellefen.csproj" -- "$@"
+    dotnet run --project "$here/../../src/Pellefen/Pellefen.csproj" -- "$@"
 fi
