@@ -7,23 +7,23 @@ internal static class CommandConvert
 {
     public static DroData Dro(ReadInfo read)
     {
-        var position = read.GetNextDouble();
+        var angle = read.GetNextDouble();
         var domeState = (DomeState)read.GetNextByte();
-        var azimuth = read.GetNextDouble();
-        var azimuthSpeed = read.GetNextDouble();
-        var azimuthDirection = (Direction)read.GetNextByte();
+        var sidereal = read.GetNextDouble();
+        var targetAngle = read.GetNextDouble();
+        var direction = (Direction)read.GetNextByte();
         var shutterState = (ShutterState)read.GetNextByte();
-        var azimuthTicks = read.GetNextUInt16();
-        var azimuthSpeedTicks = read.GetNextUInt16();
-        var encoder = read.GetNextInt32();
-        var encoderRaw = read.GetNextInt32();
-        var spaceToMove = read.GetNextInt32();
-        var encoderTicks = read.GetNextInt32();
+        var shutterPercent = read.GetNextUInt16();
+        var shutterVoltage = read.GetNextUInt16();
+        var shutterCurrent = read.GetNextInt32();
+        var encoderCount = read.GetNextInt32();
+        var shutterTemperature = read.GetNextInt32();
+        var shutterAccCharge = read.GetNextInt32();
         var relayState = (RelayState)read.GetNextByte();
         var domeError = (DomeError)read.GetNextByte();
 
-        return new DroData(position, domeState, azimuth, azimuthSpeed, azimuthDirection, shutterState,
-            azimuthTicks, azimuthSpeedTicks, encoder, encoderRaw, spaceToMove, encoderTicks, relayState, domeError);
+        return new DroData(angle, domeState, sidereal, targetAngle, direction, shutterState,
+            shutterPercent, shutterVoltage, shutterCurrent, encoderCount, shutterTemperature, shutterAccCharge, relayState, domeError);
     }
 
     public static Version Version(ReadInfo read)
