@@ -160,7 +160,7 @@ public class PellefenBlueNrgBootloader(IBasicConnection connection) : IProgressE
         byte dataChecksum;
         List<byte> bytes = new List<byte>();
 
-        addrChecksum = CalculateUInt32(address);
+        addrChecksum = CalculateUInt32Checksum(address);
         dataChecksum = CalculateDataChecksum(data);
         int prevWriteTimeout = _Connection.WriteTimeout;
         int prevReadTimeout = _Connection.ReadTimeout;
@@ -251,7 +251,7 @@ public class PellefenBlueNrgBootloader(IBasicConnection connection) : IProgressE
     /// Performs an XOR of each byte in an unsigned 32-bit integer
     /// </summary>
     /// <param name="value">Value to perform XOR checksum on</param>
-    private byte CalculateUInt32(uint value)
+    private byte CalculateUInt32Checksum(uint value)
     {
         byte[] bytes = new byte[]
         {

@@ -44,7 +44,7 @@ public class DemoDome : IDome, IDisposable
     private readonly int _ShutterAccCharge = 0;
 
     private readonly RelayState _RelayState = RelayState.Inactive;
-    private readonly bool _CanClearRealy = false;
+    private readonly bool _CanClearRelay = false;
 
     private readonly bool _Connected = true;
 
@@ -160,7 +160,7 @@ public class DemoDome : IDome, IDisposable
     public int ShutterAccCharge => _ShutterAccCharge;
 
     public RelayState RelayState => _RelayState;
-    public bool CanClearRelay => _CanClearRealy;
+    public bool CanClearRelay => _CanClearRelay;
 
     public bool Connected => _Connected;
 
@@ -279,14 +279,14 @@ public class DemoDome : IDome, IDisposable
 
                 var dir = Direction.Idle;
 
-                bool IsIni1(double angle)
+                bool IsInClockwiseHalf(double angle)
                 {
                     return angle >= ccw1 && angle <= 360 || angle >= 0 && angle <= cw1;
                 }
 
                 if (dir1cw)
                 {
-                    if (IsIni1(_TargetAngle))
+                    if (IsInClockwiseHalf(_TargetAngle))
                     {
                         dir = Direction.Clockwise;
                     }
@@ -299,13 +299,13 @@ public class DemoDome : IDome, IDisposable
                     }
                 }
 
-                bool IsIni2(double angle)
+                bool IsInCounterClockwiseHalf(double angle)
                 {
                     return angle >= cw1 && angle <= 360 || angle >= 0 && angle <= ccw1;
                 }
                 if (!dir1cw)
                 {
-                    if (IsIni2(_TargetAngle))
+                    if (IsInCounterClockwiseHalf(_TargetAngle))
                     {
                         dir = Direction.CounterClockwise;
                     }

@@ -7,7 +7,7 @@ namespace Pellefen.ViewModels
 {
 	public class SettingsViewModel : ViewModelBase
 	{
-		private DomeSettingsViewModel DomeDisplayViewModel = null;
+		private DomeSettingsViewModel _DomeSettingsViewModel = null;
 
 
 		public SettingsViewModel()
@@ -20,20 +20,20 @@ namespace Pellefen.ViewModels
 			ApplyCommand = ReactiveCommand.Create(Apply);
 			OKCommand = ReactiveCommand.Create<Window>(OK);
 
-			DomeDisplayViewModel = new DomeSettingsViewModel(GlobalDevices.Domes[0]);
+			_DomeSettingsViewModel = new DomeSettingsViewModel(GlobalDevices.Domes[0]);
 		}
 
 
 		public DomeSettingsViewModel DomeSettingsViewModel
 		{
-			get { return DomeDisplayViewModel; }
+			get { return _DomeSettingsViewModel; }
 		}
 
 
 		public ReactiveCommand<Unit, Unit> ApplyCommand { get; }
 		private void Apply()
 		{
-			DomeDisplayViewModel.Apply();
+			_DomeSettingsViewModel.Apply();
 		}
 
 		public ReactiveCommand<Window, Unit> OKCommand { get; }

@@ -83,30 +83,30 @@ internal static class Command
 
     public static WriteInfo Dro()
     {
-        return DeivceInfoStart(DeviceInfoCmd.Dro);
+        return DeviceInfoStart(DeviceInfoCmd.Dro);
     }
 
     public static WriteInfo Version()
     {
-        return DeivceInfoStart(DeviceInfoCmd.Version);
+        return DeviceInfoStart(DeviceInfoCmd.Version);
     }
 
     public static WriteInfo Serial()
     {
-        return DeivceInfoStart(DeviceInfoCmd.Serial);
+        return DeviceInfoStart(DeviceInfoCmd.Serial);
     }
 
     public static WriteInfo Uid()
     {
-        return DeivceInfoStart(DeviceInfoCmd.Uid);
+        return DeviceInfoStart(DeviceInfoCmd.Uid);
     }
 
     public static WriteInfo HwRev()
     {
-        return DeivceInfoStart(DeviceInfoCmd.HwRev);
+        return DeviceInfoStart(DeviceInfoCmd.HwRev);
     }
 
-    private static WriteInfo DeivceInfoStart(DeviceInfoCmd command)
+    private static WriteInfo DeviceInfoStart(DeviceInfoCmd command)
     {
         var writeInfo = new WriteInfo();
         writeInfo.Add((byte)Cmd.DeviceInfo);

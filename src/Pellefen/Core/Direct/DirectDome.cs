@@ -386,9 +386,9 @@ public class DirectDome : IDome, IDisposable
             return new ReadInfo(Array.Empty<byte>(), 0);
         }
 
-        var aquired = await _Semaphore.WaitAsync(1000);
+        var acquired = await _Semaphore.WaitAsync(1000);
 
-        if (aquired)
+        if (acquired)
         {
             _SemaphoreLock = nameof(WriteAsync);
 
