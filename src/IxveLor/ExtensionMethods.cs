@@ -37,7 +37,7 @@ public static class ExtensionMethods
     /// <exception cref="System.ArgumentException">Thrown when the character is not a valid hexadecimal character.</exception>
     private static int GetHexVal(char hex)
     {
-        int val = (int)hex;
+        int val = hex;
         if ((val > 47) && (val < 58)) //0-9
         {
             return (val - 48);

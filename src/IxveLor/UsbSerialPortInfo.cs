@@ -50,7 +50,7 @@ public class UsbSerialPortInfo
 
     public static List<UsbSerialPortInfo> GetPortInfo()
     {
-        List<UsbSerialPortInfo> info = new List<UsbSerialPortInfo>();
+        List<UsbSerialPortInfo> info;
 
         if(OperatingSystem.IsWindows())
         {

@@ -265,8 +265,7 @@ public class PellefenBlueNrgBootloader(IBasicConnection connection) : IProgressE
 
     private byte CalculateDataChecksum(byte[] data)
     {
-        byte checksum = 0x00;
-        checksum = (byte)(data.Length - 1);
+        byte checksum = (byte)(data.Length - 1);
         for (uint i = 0; i < data.Length; i++)
         {
             checksum ^= data[i];

@@ -8,11 +8,10 @@ public static class ResourceHelper
     public static T? TryGetResource<T>(string key)
     {
         T? result = default(T);
-        object? value = null;
+        object? value;
         if (Application.Current != null && Application.Current.TryFindResource(key, out value) && value != null && value is T)
         {
-            T obj = (T)value;
-            result = obj;
+            result = (T)value;
         }
 
         return result;
