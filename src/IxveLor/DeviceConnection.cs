@@ -162,10 +162,12 @@ public class DeviceConnection : IDisposable
                 try
                 {
                     result = _Converter(_Connection.ReadLine());
+                    _TimeoutCount = 0;
                     break;
                 }
                 catch (TimeoutException)
                 {
+                    _TimeoutCount++;
                     if (!_Reconnect(_Connection))
                     {
                         break;

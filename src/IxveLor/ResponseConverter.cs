@@ -29,6 +29,7 @@ public class ResponseConverter : IResponseConverter
         set
         {
             _InputString = value;
+            _NextArgument = 0;
             Process();
         }
     }

@@ -18,6 +18,7 @@ public class EsDevice : IUSBDevice
     private IUsbDevice _Device;
     private UsbEndpointReader _Reader;
     private UsbEndpointWriter _Writer;
+    private UsbContext? _Context;
 
     /// <summary>
     /// Occurs when the device has gone.
@@ -123,9 +124,18 @@ public class EsDevice : IUSBDevice
     {
         var list = new List<EsDevice>();
         var context = new UsbContext();
-        foreach (var device in context.FindAll(new UsbDeviceFinder(vendorId, productId)))
+        try
         {
-            list.Add(new EsDevice(device, vendorId, productId));
+            foreach (var device in context.FindAll(new UsbDeviceFinder(vendorId, productId)))
+            {
+                list.Add(new EsDevice(device, vendorId, productId));
+            }
+        }
+        catch
+        {
+            // Disposing the context closes the devices it found
+            context.Dispose();
+            throw;
         }
         if (list.Count == 0)
         {
@@ -171,6 +181,8 @@ public class EsDevice : IUSBDevice
     private void Reconnect()
     {
         _Device.Close();
+        // The context of the last reconnect was this device's alone (the first is shared by GetDevices' devices)
+        _Context?.Dispose();
         while (Reconnecting)
         {
             Thread.Sleep(ReconnectInterval);
@@ -181,6 +193,7 @@ public class EsDevice : IUSBDevice
                 if (device != null)
                 {
                     Open(device);
+                    _Context = context;
                     Reconnecting = false;
                     DeviceReconnected?.Invoke(this, EventArgs.Empty);
                     return;

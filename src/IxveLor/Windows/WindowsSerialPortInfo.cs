@@ -25,8 +25,10 @@ public class WindowsSerialPortInfo
         using ManagementObjectSearcher searcher = new ManagementObjectSearcher(
             "SELECT * FROM Win32_PnPEntity WHERE PNPClass = 'Ports'");
 
-        foreach (ManagementObject device in searcher.Get())
+        using ManagementObjectCollection devices = searcher.Get();
+        foreach (ManagementObject device in devices)
         {
+            using ManagementObject owned = device;
             // e.g. USB\VID_3592&PID_83E9\0001 (FTDI: FTDIBUS\VID_0403+PID_6001+A1B2C3\0000) and "USB Serial Device (COM3)"
             var ids = Regex.Match(device["PNPDeviceID"] as string ?? "", "VID_([0-9A-F]{4})[&+]PID_([0-9A-F]{4})", RegexOptions.IgnoreCase);
             var port = Regex.Match(device["Name"] as string ?? "", @"\((COM\d+)\)");
@@ -50,9 +52,9 @@ public class WindowsSerialPortInfo
     {
         string description = device["Description"] as string ?? "";
 
-        ManagementBaseObject input = device.GetMethodParameters("GetDeviceProperties");
+        using ManagementBaseObject input = device.GetMethodParameters("GetDeviceProperties");
         input["devicePropertyKeys"] = new string[] { "DEVPKEY_Device_BusReportedDeviceDesc" };
-        ManagementBaseObject output = device.InvokeMethod("GetDeviceProperties", input, null);
+        using ManagementBaseObject output = device.InvokeMethod("GetDeviceProperties", input, null);
 
         if (output?["deviceProperties"] is ManagementBaseObject[] properties
             && properties.Length > 0

@@ -50,6 +50,27 @@ public class DeviceConnectionTests
     }
 
     [Fact]
+    public void ReadOnlyResponseCountsTimeoutsAndChangesStateAlike()
+    {
+        var fake = new FakeConnection(_ => "1.5");
+        using var connection = new DeviceConnection(fake);
+        var states = new List<bool>();
+        connection.ConnectionStateChanged += (s, e) => states.Add(e.Connected);
+
+        Assert.Equal("1.5", connection.GetResponse()?.InputString);
+
+        fake.Answer = line => line == "W8KE" ? "A" : throw new TimeoutException();
+        Assert.Null(connection.GetResponse());
+        Assert.Equal(5, connection.TimeoutCount);
+        Assert.Equal(new[] { true, false }, states);
+
+        fake.Answer = _ => "1.5";
+        Assert.NotNull(connection.GetResponse());
+        Assert.Equal(0, connection.TimeoutCount);
+        Assert.Equal(new[] { true, false, true }, states);
+    }
+
+    [Fact]
     public void FilterDropsOnlyTheDataOfTheNamedCommands()
     {
         var fake = new FakeConnection(_ => "A");

@@ -61,7 +61,8 @@ public class FakeConnection : IBasicConnection
     public void Close() { }
     public void WriteLine(string line) => throw new NotSupportedException();
     public void SendLine(string line) => throw new NotSupportedException();
-    public string ReadLine() => throw new NotSupportedException();
+    /// <summary>The device speaks unasked: Answer("") gives its line.</summary>
+    public string ReadLine() => Answer("");
     public virtual void WriteBytes(byte[] data, int offset, int count) => throw new NotSupportedException();
     public void WriteBytes(byte[] data) => WriteBytes(data, 0, data.Length);
     public virtual void ReadBytes(byte[] data, int offset, int count) => throw new NotSupportedException();

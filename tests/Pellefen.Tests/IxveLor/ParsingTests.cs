@@ -41,6 +41,10 @@ public class ParsingTests
             Assert.Equal(0x0A1Bu, answer.GetHex(3));
             Assert.Equal(new byte[] { 0x0A, 0x1B }, answer.GetHexArray(3));
             Assert.Throws<FormatException>(() => answer.GetHex(4));
+
+            // A new response is read from its first argument again.
+            answer.InputString = "7 8";
+            Assert.Equal(7, answer.GetNextArgument<int>());
         }
         finally
         {
