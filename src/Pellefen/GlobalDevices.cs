@@ -150,9 +150,10 @@ namespace Pellefen
                 //Rotation Devices
                 if (DescriptionIsDome(port.Description))
                 {
+                    SerialBasicConnection connection = null;
                     try
                     {
-                        var connection = port.GetSerialConnection(115200);
+                        connection = port.GetSerialConnection(115200);
                         string response = connection.SendLineGetLine("VER");
                         bool isMKII = port.VendorId == 0x3592;
                         string file = isMKII ? "RotationII" : "PellefenRotation";
@@ -174,6 +175,7 @@ namespace Pellefen
                     }
                     catch (Exception ex)
                     {
+                        connection?.Dispose();
                         Serilog.Log.Information("Cannot open {PORT}: {EXCEPTION}", port.PortName, ex.Message);
                     }
                 }
@@ -181,18 +183,27 @@ namespace Pellefen
                 //MKII Shutter
                 else if (DescriptionIsMkIiShutter(port.Description))
                 {
-                    var connection = port.GetSerialConnection(115200);
-                    string response = connection.SendLineGetLine("VER");
-                    bool needUpdate = _UpdateFiles.NeedsUpdating("MKIIShutter", new Version(response));
-                    Serilog.Log.Information("{Port} HW: MKII Shutter Version: {Version} Needs Updating: {NeedsUpdating}", port.PortName, response, needUpdate);
+                    SerialBasicConnection connection = null;
+                    try
+                    {
+                        connection = port.GetSerialConnection(115200);
+                        string response = connection.SendLineGetLine("VER");
+                        bool needUpdate = _UpdateFiles.NeedsUpdating("MKIIShutter", new Version(response));
+                        Serilog.Log.Information("{Port} HW: MKII Shutter Version: {Version} Needs Updating: {NeedsUpdating}", port.PortName, response, needUpdate);
 
-                    if (needUpdate)
-                    {
-                        _ShutterMkIiUpdate.Add(connection);
+                        if (needUpdate)
+                        {
+                            _ShutterMkIiUpdate.Add(connection);
+                        }
+                        else
+                        {
+                            connection.Dispose();
+                        }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        connection.Dispose();
+                        connection?.Dispose();
+                        Serilog.Log.Information("Cannot open {PORT}: {EXCEPTION}", port.PortName, ex.Message);
                     }
 
                 }
@@ -200,16 +211,24 @@ namespace Pellefen
                 //MKIII Shutter
                 else if (DescriptionIsMkIiiShutter(port.Description))
                 {
-                    var connection = port.GetSerialConnection(115200);
-                    string response = connection.SendLineGetLine("VER");
-                    bool needUpdate = _UpdateFiles.NeedsUpdating("ShutterMk3", new Version(response));
-                    Serilog.Log.Information("{Port} HW: MKIII Shutter Version: {Version} Needs Updating: {NeedsUpdating}", port.PortName, response, needUpdate);
-
-                    if (needUpdate)
+                    SerialBasicConnection connection = null;
+                    try
                     {
-                        _ShutterMk3ToUpdate = true;
+                        connection = port.GetSerialConnection(115200);
+                        string response = connection.SendLineGetLine("VER");
+                        bool needUpdate = _UpdateFiles.NeedsUpdating("ShutterMk3", new Version(response));
+                        Serilog.Log.Information("{Port} HW: MKIII Shutter Version: {Version} Needs Updating: {NeedsUpdating}", port.PortName, response, needUpdate);
+
+                        if (needUpdate)
+                        {
+                            _ShutterMk3ToUpdate = true;
+                        }
                     }
-                    connection.Dispose();
+                    catch (Exception ex)
+                    {
+                        Serilog.Log.Information("Cannot open {PORT}: {EXCEPTION}", port.PortName, ex.Message);
+                    }
+                    connection?.Dispose();
                 }
             }
         }
@@ -229,6 +248,7 @@ namespace Pellefen
                 return;
 
             _UpdateStarted = true;
+            _UpdateErrors = null;
 
             Task.Run(() =>
             {
@@ -296,6 +316,8 @@ namespace Pellefen
                 catch (Exception exc)
                 {
                     Serilog.Log.Error(exc, "Global Devices Update Error");
+                    _UpdateManager?.Dispose();
+                    _UpdateManager = null;
                     _UpdateErrors = [exc.Message];
                     UpdateComplete?.Invoke(null, EventArgs.Empty);
                 }

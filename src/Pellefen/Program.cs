@@ -3,6 +3,7 @@ using Avalonia.ReactiveUI;
 using Avalonia.Controls;
 using System;
 using System.IO;
+using System.Linq;
 using Serilog;
 using Serilog.Formatting.Compact;
 using SerilogTraceListener;
@@ -48,6 +49,10 @@ namespace Pellefen
             string dateFileName = DateTime.Now.ToString("(yyyy_MM_dd)_(HH_mm_ss)");
             string fileName = "pp2-log_" + dateFileName + ".log";
             string path = Path.Combine(GetLogDirectory(), fileName);
+
+            // Each run has its own file, which the sink's retainedFileCountLimit never counts: keep the newest 30 and this run's
+            foreach (FileInfo old in new DirectoryInfo(GetLogDirectory()).GetFiles("pp2-log_*.log").OrderByDescending(f => f.Name).Skip(30))
+                old.Delete();
 
             Log.Logger = new LoggerConfiguration()
                 .WriteTo.File(new RenderedCompactJsonFormatter(), path, retainedFileCountLimit: 31)

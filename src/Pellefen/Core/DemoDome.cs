@@ -402,7 +402,7 @@ public class DemoDome : IDome, IDisposable
                     }
                     else
                     {
-                        if (angle <= _TargetAngle && _Angle > _TargetAngle)
+                        if (angle <= _TargetAngle && _Angle >= _TargetAngle)
                         {
                             angle = _TargetAngle;
                             ChangeInternalState(DomeState.Idle);
@@ -441,6 +441,7 @@ public class DemoDome : IDome, IDisposable
     {
         _Sidereal = siderial;
         _InternalStatus = DomeState.Sidereal;
+        CalculateDirection();
     }
 
     public void RotateLeft()

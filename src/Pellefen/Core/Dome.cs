@@ -486,6 +486,7 @@ public class Dome : IDome, IDisposable
             if (disposing)
             {
                 _Timer.Stop();
+                _Timer.Dispose();
                 _Connection.Dispose();
             }
 

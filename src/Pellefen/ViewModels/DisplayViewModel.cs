@@ -1,4 +1,5 @@
 using Avalonia.Media.Imaging;
+using Avalonia.Threading;
 using Pellefen.Core.Direct;
 using ReactiveUI;
 using SkiaSharp;
@@ -17,6 +18,7 @@ namespace Pellefen.ViewModels
         private byte[] _Buffer;
         private Bitmap _Image;
         private System.Timers.Timer _Timer;
+        private bool _Closed;
 
         #endregion
 
@@ -75,9 +77,13 @@ namespace Pellefen.ViewModels
 
         public void WindowClosing()
         {
-            // Stop the timer
-            _Timer.Stop();
-            _Timer.Dispose();
+            lock (_Timer)
+            {
+                // Stop the timer, and keep a running tick from starting it again
+                _Closed = true;
+                _Timer.Stop();
+                _Timer.Dispose();
+            }
         }
         #endregion
 
@@ -87,7 +93,13 @@ namespace Pellefen.ViewModels
         {
             _Timer.Stop();
             UpdateBuffer();
-            _Timer.Start();
+            lock (_Timer)
+            {
+                if (!_Closed)
+                {
+                    _Timer.Start();
+                }
+            }
         }
         #endregion
 
@@ -99,11 +111,15 @@ namespace Pellefen.ViewModels
             _Buffer = _Dome.GetScreenshot();
 
             // Derive the image
+            var previous = _Image;
             _Image = GenerateImage();
 
             // Indicate that the buffer and image are changed
             this.RaisePropertyChanged(nameof(Buffer));
             this.RaisePropertyChanged(nameof(Image));
+
+            // The window shows the new image by the time this runs
+            Dispatcher.UIThread.Post(() => previous?.Dispose());
         }
 
         #endregion
@@ -113,7 +129,7 @@ namespace Pellefen.ViewModels
         private Bitmap GenerateImage()
         {
             if (_Buffer == null) throw new InvalidOperationException("No buffer");
-            var temp = new SKBitmap(128, 64, false);
+            using var temp = new SKBitmap(128, 64, false);
             var backColour = new SKColor(138, 160, 181);
             var forColour = new SKColor(70, 77, 153);
             int index = 0;
@@ -135,9 +151,9 @@ namespace Pellefen.ViewModels
                     bit += 8;
                 }
             }
-            var zoom = new SKBitmap(1280, 640, false);
+            using var zoom = new SKBitmap(1280, 640, false);
             temp.ScalePixels(zoom, SKFilterQuality.None);
-            using (var data = zoom.Encode(SKEncodedImageFormat.Png, 100).AsStream())
+            using (var data = zoom.Encode(SKEncodedImageFormat.Png, 100).AsStream(true))
             {
                 return new Bitmap(data);
             }

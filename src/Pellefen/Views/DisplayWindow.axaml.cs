@@ -19,16 +19,17 @@ public partial class DisplayWindow : Window
         _ButtonState = new bool[Enum.GetValues(typeof(ButtonId)).Length];
     }
 
-    private void Window_KeyDown(object? sender, KeyEventArgs e)
+    private async void Window_KeyDown(object? sender, KeyEventArgs e)
     {
         if (DataContext is not DisplayViewModel vm)
         {
             return;
         }
 
-        Task.Run(() =>
+        // Waiting here, in the order the keys came, keeps a quick release from overtaking its press
+        await _Semaphore.WaitAsync();
+        _ = Task.Run(() =>
         {
-            _Semaphore.Wait();
             try
             {
                 ButtonId? id = KeyToId(e.Key);
@@ -50,16 +51,16 @@ public partial class DisplayWindow : Window
         });
     }
 
-    private void Window_KeyUp(object? sender, KeyEventArgs e)
+    private async void Window_KeyUp(object? sender, KeyEventArgs e)
     {
         if (DataContext is not DisplayViewModel vm)
         {
             return;
         }
 
-        Task.Run(() =>
+        await _Semaphore.WaitAsync();
+        _ = Task.Run(() =>
         {
-            _Semaphore.Wait();
             try
             {
                 ButtonId? id = KeyToId(e.Key);

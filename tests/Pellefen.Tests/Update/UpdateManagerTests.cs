@@ -32,6 +32,7 @@ public class BlueNrgLoader(string name, List<string> used) : FakeConnection(_ =>
     private byte _Answer;
     public List<byte[]> Received { get; } = new List<byte[]>();
     public SortedDictionary<uint, byte> Flash { get; } = new SortedDictionary<uint, byte>();
+    public bool RefuseErase { get; set; }
 
     public override void WriteBytes(byte[] data, int offset, int count)
     {
@@ -54,6 +55,7 @@ public class BlueNrgLoader(string name, List<string> used) : FakeConnection(_ =>
                 _Step = "command";
                 break;
             case "erase":
+                _Answer = RefuseErase ? (byte)0x1F : (byte)0x79;
                 _Step = "command";
                 break;
             default:
@@ -103,6 +105,19 @@ public class UpdateManagerTests
         Assert.Equal(progress.Order(), progress);
         Assert.Equal(1.0, progress[^1], 6);
         Assert.True(mk1.Disposed && loader.Disposed && shutter.Disposed);
+    }
+
+    [Fact]
+    public void BlueNrgLoaderThatRefusesTheErase_EndsInUpdateException_AndItsConnectionIsReleased()
+    {
+        BlueNrgLoader shutter = new BlueNrgLoader("ttyUSB3", new List<string>()) { RefuseErase = true };
+        UpdateManager manager = new UpdateManager();
+        manager.Add(new BlueNrgUpdater(shutter, UpdateFileTests.EmbeddedFiles().GetFile("ShutterMk3").GetHexFile(UpdateFileTests.DeviceId)));
+
+        UpdateException error = Assert.Throws<UpdateException>(manager.Update);
+
+        Assert.Contains("ttyUSB3", error.Message);
+        Assert.True(shutter.Disposed);
     }
 
     [Fact]

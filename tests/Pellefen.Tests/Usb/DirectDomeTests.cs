@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Pellefen.Core;
 using Pellefen.Core.Direct;
 using Pellefen.ViewModels;
@@ -116,7 +117,14 @@ public class DirectDomeTests
         try
         {
             var vm = new DisplayViewModel();
+            var first = vm.Image;
+            SpinWait.SpinUntil(() => vm.Image != first, Wait);
+            Dispatcher.UIThread.RunJobs();
             vm.WindowClosing();
+
+            // The next tick's image takes the place of the first, which is released: it can no longer be saved
+            Assert.NotSame(first, vm.Image);
+            Assert.ThrowsAny<Exception>(() => first.Save(new MemoryStream()));
 
             Assert.Equal(screen, vm.Buffer);
             var image = new MemoryStream();

@@ -40,6 +40,7 @@ public class MainWindowTests : IDisposable
     [AvaloniaTheory]
     [InlineData(183)]
     [InlineData(183.07)] // the angle before it rounds to 183.1, past the target
+    [InlineData(179.4)] // below 180, where going to the angle it is at once turned it a whole revolution
     public void ShowsTheDomeAngle_AndGoToMovesIt(double target)
     {
         WaitFor(() => AngleText == Degrees(180));
@@ -48,6 +49,21 @@ public class MainWindowTests : IDisposable
         Click(_Window, ButtonOf(_Window, "Dome_Goto"));
 
         WaitFor(() => AngleText == Degrees(target) && _Dome.DroData.Angle == target);
+
+        Click(_Window, ButtonOf(_Window, "Dome_Goto"));
+        Thread.Sleep(500);
+        Assert.Equal(target, _Dome.DroData.Angle);
+    }
+
+    [AvaloniaFact]
+    public void SiderealRate_TurnsTheDomeAndShowsItsDirection()
+    {
+        WaitFor(() => AngleText == Degrees(180));
+
+        Find<TextBox>(_Window, t => t.Name == "SiderealBox").Text = "1000";
+        Click(_Window, ButtonOf(_Window, "Dome_SetSidereal"));
+
+        WaitFor(() => _Dome.DroData.Angle > 180.1 && Shown(_Window, "Direction_Clockwise"));
     }
 
     [AvaloniaFact]

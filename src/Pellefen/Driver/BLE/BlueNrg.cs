@@ -87,17 +87,22 @@ public class BlueNrgUpdater : IUpdate, IProgressEvent, IDisposable
         _Bootloader.ProgressChanged += Bootloader_ProgressChanged;
         _Bootloader.Completed += Bootloader_Completed;
 
-        // Do the bootloader firmware update
-        BootloaderFullUpdate();
+        try
+        {
+            // Do the bootloader firmware update
+            BootloaderFullUpdate();
+        }
+        finally
+        {
+            // Close the connection
+            _Bootloader.Connection.Close();
 
-        // Close the connection
-        _Bootloader.Connection.Close();
+            // Unsubscribe from the bootloaders events
+            _Bootloader.ProgressChanged -= Bootloader_ProgressChanged;
+            _Bootloader.Completed -= Bootloader_Completed;
 
-        // Unsubscribe from the bootloaders events
-        _Bootloader.ProgressChanged -= Bootloader_ProgressChanged;
-        _Bootloader.Completed -= Bootloader_Completed;
-
-        _Bootloader.Dispose();
+            _Bootloader.Dispose();
+        }
     }
 
     #endregion
@@ -110,7 +115,7 @@ public class BlueNrgUpdater : IUpdate, IProgressEvent, IDisposable
         {
             Log.Error("BlueNrg Updater. {name} failed to connect", Name);
 
-            return;
+            throw new UpdateException($"{Name} failed to connect");
         }
 
         // Erasing
@@ -119,7 +124,7 @@ public class BlueNrgUpdater : IUpdate, IProgressEvent, IDisposable
         {
             Log.Error("BlueNrg Updater. {name} failed to erase", Name);
 
-            return;
+            throw new UpdateException($"{Name} failed to erase");
         }
 
         // Programming
@@ -127,6 +132,7 @@ public class BlueNrgUpdater : IUpdate, IProgressEvent, IDisposable
         if (_Bootloader.Download(_File) is false)
         {
             Log.Error("BlueNrg Updater. {name} failed to download", Name);
+            throw new UpdateException($"{Name} failed to download");
         }
     }
 
@@ -176,30 +182,34 @@ public class BlueNrgUpdater : IUpdate, IProgressEvent, IDisposable
                     // Open the device
                     var handle = IntPtr.Zero;
                     Cp210XHandleReturn(CP210x_Open(i, ref handle));
-
-                    // Get the device description
-                    var strProduct = new byte[256];
-                    var len = new byte[256];
-                    Cp210XHandleReturn(CP210x_GetDeviceProductString(handle, strProduct, len, true));
-
-                    var decode = Encoding.ASCII.GetString(strProduct).Trim('\0');
-                    if (decode is "Pellefen Shutter Mk3")
+                    try
                     {
-                        num++;
-                        // Write to the device
-                        Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0010)); // Pulse
-                        Thread.Sleep(100);
-                        Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0011)); // and
-                        Thread.Sleep(100);
-                        Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0001)); // Pulse
-                        Thread.Sleep(100);
-                        Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0011)); // and
-                        Thread.Sleep(100);
-                        Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0010)); // the power latches back
-                    }
+                        // Get the device description
+                        var strProduct = new byte[256];
+                        var len = new byte[256];
+                        Cp210XHandleReturn(CP210x_GetDeviceProductString(handle, strProduct, len, true));
 
-                    // Close the device
-                    CP210x_Close(handle);
+                        var decode = Encoding.ASCII.GetString(strProduct).Trim('\0');
+                        if (decode is "Pellefen Shutter Mk3")
+                        {
+                            num++;
+                            // Write to the device
+                            Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0010)); // Pulse
+                            Thread.Sleep(100);
+                            Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0011)); // and
+                            Thread.Sleep(100);
+                            Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0001)); // Pulse
+                            Thread.Sleep(100);
+                            Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0011)); // and
+                            Thread.Sleep(100);
+                            Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0010)); // the power latches back
+                        }
+                    }
+                    finally
+                    {
+                        // Close the device
+                        CP210x_Close(handle);
+                    }
                 }
             }
             //
@@ -208,50 +218,58 @@ public class BlueNrgUpdater : IUpdate, IProgressEvent, IDisposable
             else
             {
                 var ctx = new UsbContext();
-
-                var usbDeviceFinder = new UsbDeviceFinder(0x10c4, 0xea60);
-                foreach (var dev in ctx.FindAll(usbDeviceFinder))
+                try
                 {
-                    dev.Open();
-
-                    // Make sure we are working with a shutter
-                    var desc = dev.GetStringDescriptor(2); 
-                    if (desc is "Pellefen Shutter Mk3")
+                    var usbDeviceFinder = new UsbDeviceFinder(0x10c4, 0xea60);
+                    foreach (var dev in ctx.FindAll(usbDeviceFinder))
                     {
-                        num++;
-                        var setupPacket1 = new UsbSetupPacket(0x41, 0xFF,
-                            0x37E1, // value
-                            0x02FF, // latch
-                            0x08);
-                        dev.ControlTransfer(setupPacket1); // Pulse
-                        Thread.Sleep(250);
+                        dev.Open();
+                        try
+                        {
+                            // Make sure we are working with a shutter
+                            var desc = dev.GetStringDescriptor(2); 
+                            if (desc is "Pellefen Shutter Mk3")
+                            {
+                                num++;
+                                var setupPacket1 = new UsbSetupPacket(0x41, 0xFF,
+                                    0x37E1, // value
+                                    0x02FF, // latch
+                                    0x08);
+                                dev.ControlTransfer(setupPacket1); // Pulse
+                                Thread.Sleep(250);
 
-                        var setupPacket2 = new UsbSetupPacket(0x41, 0xFF,
-                            0x37E1, // value
-                            0x03FF, // latch
-                            0x08);
-                        dev.ControlTransfer(setupPacket2); // then
-                        Thread.Sleep(250);
+                                var setupPacket2 = new UsbSetupPacket(0x41, 0xFF,
+                                    0x37E1, // value
+                                    0x03FF, // latch
+                                    0x08);
+                                dev.ControlTransfer(setupPacket2); // then
+                                Thread.Sleep(250);
 
-                        var setupPacket3 = new UsbSetupPacket(0x41, 0xFF,
-                            0x37E1, // value
-                            0x01FF, // latch
-                            0x08);
-                        dev.ControlTransfer(setupPacket3); // Pulse
-                        Thread.Sleep(250);
+                                var setupPacket3 = new UsbSetupPacket(0x41, 0xFF,
+                                    0x37E1, // value
+                                    0x01FF, // latch
+                                    0x08);
+                                dev.ControlTransfer(setupPacket3); // Pulse
+                                Thread.Sleep(250);
                         
-                        dev.ControlTransfer(setupPacket2); // then
-                        Thread.Sleep(250);
+                                dev.ControlTransfer(setupPacket2); // then
+                                Thread.Sleep(250);
 
-                        dev.ControlTransfer(setupPacket1); // back to normal
-                        Thread.Sleep(250);
+                                dev.ControlTransfer(setupPacket1); // back to normal
+                                Thread.Sleep(250);
+                            }
+                        }
+                        finally
+                        {
+                            dev.Close();
+                        }
                     }
-
-                    dev.Close();
                 }
-
-                // Release the device
-                ctx.Dispose();
+                finally
+                {
+                    // Release the device
+                    ctx.Dispose();
+                }
             }
 
             return num;
@@ -279,28 +297,32 @@ public class BlueNrgUpdater : IUpdate, IProgressEvent, IDisposable
                     // Open the device
                     var handle = IntPtr.Zero;
                     Cp210XHandleReturn(CP210x_Open(i, ref handle));
-
-                    // Get the device description
-                    var strProduct = new byte[256];
-                    var len = new byte[256];
-                    Cp210XHandleReturn(CP210x_GetDeviceProductString(handle, strProduct, len, true));
-
-                    var decode = Encoding.ASCII.GetString(strProduct).Trim('\0');
-                    if (decode is "Pellefen Shutter Mk3")
+                    try
                     {
-                        num++;
-                        // Write to the device
-                        Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 
-                            0b0000_0011, // latch mask 
-                            0b0000_0010)); // shutter fault, disconnect and reset
-                        Thread.Sleep(100);
-                        Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0000)); // pulse
-                        Thread.Sleep(100);
-                        Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0010)); // the power latches back
-                    }
+                        // Get the device description
+                        var strProduct = new byte[256];
+                        var len = new byte[256];
+                        Cp210XHandleReturn(CP210x_GetDeviceProductString(handle, strProduct, len, true));
 
-                    // Close the device
-                    CP210x_Close(handle);
+                        var decode = Encoding.ASCII.GetString(strProduct).Trim('\0');
+                        if (decode is "Pellefen Shutter Mk3")
+                        {
+                            num++;
+                            // Write to the device
+                            Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 
+                                0b0000_0011, // latch mask 
+                                0b0000_0010)); // shutter fault, disconnect and reset
+                            Thread.Sleep(100);
+                            Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0000)); // pulse
+                            Thread.Sleep(100);
+                            Cp210XHandleReturn(CP210xRT_WriteLatch(handle, 0b0000_0011, 0b0000_0010)); // the power latches back
+                        }
+                    }
+                    finally
+                    {
+                        // Close the device
+                        CP210x_Close(handle);
+                    }
                 }
             }
             //
@@ -309,46 +331,54 @@ public class BlueNrgUpdater : IUpdate, IProgressEvent, IDisposable
             else
             {
                 var ctx = new UsbContext();
-
-                var usbDeviceFinder = new UsbDeviceFinder(0x10c4, 0xea60);
-                foreach (var dev in ctx.FindAll(usbDeviceFinder))
+                try
                 {
-                    dev.Open();
-
-                    // Make sure we are working with a shutter
-                    var desc = dev.GetStringDescriptor(2); 
-                    if (desc is "Pellefen Shutter Mk3")
+                    var usbDeviceFinder = new UsbDeviceFinder(0x10c4, 0xea60);
+                    foreach (var dev in ctx.FindAll(usbDeviceFinder))
                     {
-                        num++;
-                        var setupPacket1 = new UsbSetupPacket(0x41, 0xFF,
-                            0x37E1, // value
-                            0x0202, // latch
-                            0x08);
-                        dev.ControlTransfer(setupPacket1); // pulse shutter fault, disconnect and reset
-                        Thread.Sleep(250);
+                        dev.Open();
+                        try
+                        {
+                            // Make sure we are working with a shutter
+                            var desc = dev.GetStringDescriptor(2); 
+                            if (desc is "Pellefen Shutter Mk3")
+                            {
+                                num++;
+                                var setupPacket1 = new UsbSetupPacket(0x41, 0xFF,
+                                    0x37E1, // value
+                                    0x0202, // latch
+                                    0x08);
+                                dev.ControlTransfer(setupPacket1); // pulse shutter fault, disconnect and reset
+                                Thread.Sleep(250);
 
-                        var setupPacket2 = new UsbSetupPacket(0x41, 0xFF,
-                            0x37E1, // value
-                            0x0002, // latch
-                            0x08);
-                        dev.ControlTransfer(setupPacket2); // pulse
-                        Thread.Sleep(250);
+                                var setupPacket2 = new UsbSetupPacket(0x41, 0xFF,
+                                    0x37E1, // value
+                                    0x0002, // latch
+                                    0x08);
+                                dev.ControlTransfer(setupPacket2); // pulse
+                                Thread.Sleep(250);
 
-                        dev.ControlTransfer(setupPacket1); // then
-                        Thread.Sleep(250);
+                                dev.ControlTransfer(setupPacket1); // then
+                                Thread.Sleep(250);
 
-                        var setupPacket3 = new UsbSetupPacket(0x41, 0xFF,
-                            0x37E1, // value
-                            0x0000, // latch
-                            0x08);
-                        dev.ControlTransfer(setupPacket3); // back to normal
+                                var setupPacket3 = new UsbSetupPacket(0x41, 0xFF,
+                                    0x37E1, // value
+                                    0x0000, // latch
+                                    0x08);
+                                dev.ControlTransfer(setupPacket3); // back to normal
+                            }
+                        }
+                        finally
+                        {
+                            dev.Close();
+                        }
                     }
-
-                    dev.Close();
                 }
-
-                // Release the device
-                ctx.Dispose();
+                finally
+                {
+                    // Release the device
+                    ctx.Dispose();
+                }
             }
 
             return num;
