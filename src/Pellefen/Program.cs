@@ -51,7 +51,7 @@ namespace Pellefen
             string path = Path.Combine(GetLogDirectory(), fileName);
 
             // Each run has its own file, which the sink's retainedFileCountLimit never counts: keep the newest 30 and this run's
-            foreach (FileInfo old in new DirectoryInfo(GetLogDirectory()).GetFiles("pp2-log_*.log").OrderByDescending(f => f.Name).Skip(30))
+            foreach (FileInfo old in new FileInfo(path).Directory.GetFiles("pp2-log_*.log").OrderByDescending(f => f.Name).Skip(30))
                 old.Delete();
 
             Log.Logger = new LoggerConfiguration()
